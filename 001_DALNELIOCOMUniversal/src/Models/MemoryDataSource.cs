@@ -1,0 +1,23 @@
+namespace DALNELIO.COM.Universal.Models
+{
+    public class MemoryDataSource : DataSource
+    {
+        public MemoryDataSource(string header) : base(header)
+        {
+        }
+
+        /// <summary>
+        /// Forces a single cycle whatever count the caller passes.
+        /// </summary>
+        protected override bool OverrideNumberOfCycles => true;
+
+        protected override int NumberOfCycles => 1;
+
+        public override object Clone()
+        {
+            var clone = new MemoryDataSource(Header);
+            clone.CopyFrom(this);
+            return clone;
+        }
+    }
+}

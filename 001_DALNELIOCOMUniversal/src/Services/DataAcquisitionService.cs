@@ -1,0 +1,120 @@
+using DALNELIO.COM.Universal.Models;
+using Lanrelia.IO.Embedded.Protocols;
+using Lanrelia.IO.Embedded.Protocols.LR_Cal;
+using Lanrelia.IO.Embedded.Serial;
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace DALNELIO.COM.Universal.Services
+{
+    /// <summary>
+    /// Owns one serial connection for one device; the protocol object is chosen once from the
+    /// device's protocol type.
+    /// </summary>
+    public class DataAcquisitionService : IDisposable
+    {
+        private SerialPortConnection connection = new SerialPortConnection();
+        private readonly Device device;
+        private readonly ProtocolSettings protocolSettings;
+        private IProtocol protocol;
+        public event EventHandler ConnectionStatusChanged
+        {
+            add { this.connection.ConnectionStateChanged += value; }
+            remove { this.connection.ConnectionStateChanged -= value; }
+        }
+        public bool IsConnected => connection.IsConnected;
+
+        public DataAcquisitionService(Device device, ProtocolSettings protocolSettings)
+        {
+            this.device = device;
+            this.protocolSettings = protocolSettings;
+            // Connecting runs in the background, so the constructor returns before the port is
+            // open and early reads may find it not yet connected; watch IsConnected or
+            // ConnectionStatusChanged.
+            Task.Run(() => connection.Connect(device.SerialPortSettings));
+            InitProtocol();
+        }
+
+        /// <summary>
+        /// An unlisted protocol type leaves protocol null, so GetData returns null and
+        /// ClearLoadedUnits does nothing.
+        /// </summary>
+        private void InitProtocol()
+        {
+            switch (device.Protocol)
+            {
+                case ProtocolType.dalnelio80: protocol = new DALNELIO80(connection, this.protocolSettings); break;
+                case ProtocolType.lfc80: protocol = new LFC80(connection, this.protocolSettings); break;
+                case ProtocolType.lhm: protocol = new LHM(connection, this.protocolSettings); break;
+                case ProtocolType.tldmm: protocol = new TLDMM(connection, this.protocolSettings); break;
+                case ProtocolType.tldmm2: protocol = new TLDMM2(connection, this.protocolSettings); break;
+                case ProtocolType.lpc300: protocol = new LPC300(connection, this.protocolSettings); break;
+                case ProtocolType.Scpi: protocol = new Lanrelia.IO.Embedded.Protocols.Scpi(connection, this.protocolSettings); break;
+                case ProtocolType.Pm111: protocol = new PM111(connection, this.protocolSettings); break;
+                case ProtocolType.Pm111Battery: protocol = new PM111Battery(connection, this.protocolSettings); break;
+                default:
+                    break;
+            }
+        }
+
+        public void ClearLoadedUnits()
+        {
+            protocol?.ClearLoadedUnits();
+        }
+
+        public IProtocolData GetData(int channel, int address)
+        {
+            return protocol?.ReadCurrentValue(channel, address, device.PhysicalUnit, device.PhysicalPrefix);
+        }
+
+        public List<LrCalRecord> DownloadData(CancellationToken cancellationToken)
+        {
+            // Relies on the enum order: only the types declared from dalnelio80 to lpc300 are cast to
+            // LrCal for stored-data download, so reordering ProtocolType changes which devices can
+            // download. Other types get an empty list.
+            if ((int)device.Protocol >= (int)ProtocolType.dalnelio80 &&
+                (int)device.Protocol <= (int)ProtocolType.lpc300)
+            {
+                return ((LrCal)protocol)?.ReadStoredData(cancellationToken);
+            }
+
+            return new List<LrCalRecord>();
+        }
+
+        /// <summary>
+        /// After disposal the connection is null, so IsConnected and the ConnectionStatusChanged
+        /// accessors throw.
+        /// </summary>
+        public void Dispose()
+        {
+            this.connection?.Dispose();
+            this.connection = null;
+        }
+
+        /// <summary>
+        /// Gives a zero or empty value in pascals of the data type the device's protocol produces,
+        /// for use as a placeholder; null for unlisted types.
+        /// </summary>
+        public IProtocolData GetEmptyData()
+        {
+            switch (device.Protocol)
+            {
+                case ProtocolType.dalnelio80:
+                case ProtocolType.lfc80:
+                case ProtocolType.lhm:
+                case ProtocolType.tldmm:
+                case ProtocolType.tldmm2:
+                    return new LrCalDataValue(new byte[0], new Dictionary<int, (Lanrelia.IO.Embedded.Units.PhysicalUnit physicalUnit, Lanrelia.Infrastructure.Units.PhysicalPrefix prefix)>(), Lanrelia.IO.Embedded.Units.PhysicalUnit.Pa, default(Lanrelia.Infrastructure.Units.PhysicalPrefix));
+                case ProtocolType.Scpi:
+                case ProtocolType.lpc300:
+                    return new Lanrelia.IO.Embedded.Protocols.SCPI.ScpiDataValue(0.0M, Lanrelia.IO.Embedded.Units.PhysicalUnit.Pa, default(Lanrelia.Infrastructure.Units.PhysicalPrefix), Lanrelia.IO.Embedded.Units.PhysicalUnit.Pa, default(Lanrelia.Infrastructure.Units.PhysicalPrefix));
+                case ProtocolType.Pm111:
+                case ProtocolType.Pm111Battery:
+                    return new ModbusDataValue(0.0f, Lanrelia.IO.Embedded.Units.PhysicalUnit.Pa, default(Lanrelia.Infrastructure.Units.PhysicalPrefix), Lanrelia.IO.Embedded.Units.PhysicalUnit.Pa, default(Lanrelia.Infrastructure.Units.PhysicalPrefix));
+                default: return null;
+            }
+        }
+    }
+}

@@ -1,0 +1,38 @@
+using Lanrelia.IO.Embedded.Protocols.LR_Cal;
+using System;
+using System.Windows;
+using System.Windows.Data;
+
+namespace DALNELIO.COM.Universal.WPF.Converters
+{
+  public class PeakModeToVisibilityConverter : IValueConverter
+  {
+    /// <summary>
+    /// Parameter is two characters: "+" shows for Min and "-" shows for Max; an "h" second
+    /// character hides instead of collapsing. A parameter shorter than two characters throws.
+    /// </summary>
+    public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+    {
+      string option = parameter as string;
+      string option1 = option[0].ToString();
+      bool option4 = option[1].ToString() == "h";
+
+      if (value is PeakMode mode)
+      {
+
+        if (mode == PeakMode.Min && option1 == "+")
+          return Visibility.Visible;
+        if (mode == PeakMode.Max && option1 == "-")
+          return Visibility.Visible;
+      }
+
+      return option4 ? Visibility.Hidden : Visibility.Collapsed;
+
+    }
+
+    public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+    {
+      throw new NotSupportedException();
+    }
+  }
+}

@@ -1,0 +1,54 @@
+using Lanrelia.Infrastructure;
+
+namespace DALNELIO.COM.Universal.WPF.UI
+{
+    public class TableSettings : BindableBase
+    {
+        /// <summary>
+        /// Assigns through the property setters, so the values are stored under the same keys the
+        /// getters read.
+        /// </summary>
+        public TableSettings(int ethalonRows, int numberOfCycles, int numberOfRecords)
+        {
+            EthalonRows = ethalonRows;
+            NumberOfCycles = numberOfCycles;
+            NumberOfRecords = numberOfRecords;
+
+        }
+
+        public int NumberOfCycles
+        {
+            get
+            {
+               // The literal key must match the nameof used by the setter, or the getter reads a
+               // different entry than the setter writes.
+               return Get("NumberOfCycles");
+
+            }
+            set
+            {
+                Set(value, nameof(NumberOfCycles));
+            }
+        }
+
+        public int NumberOfRecords
+        {
+            get
+            {
+               return Get("NumberOfRecords");
+
+            }
+            set
+            {
+                Set(value, nameof(NumberOfRecords));
+            }
+        }
+
+        public int EthalonRows
+        {
+            get { return Get("EthalonRows"); }
+            set{ Set(value, nameof(EthalonRows));}
+        }
+
+    }   
+}
