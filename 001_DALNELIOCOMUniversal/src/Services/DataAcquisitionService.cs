@@ -45,15 +45,15 @@ namespace DALNELIO.COM.Universal.Services
         {
             switch (device.Protocol)
             {
-                case ProtocolType.dalnelio80: protocol = new DALNELIO80(connection, this.protocolSettings); break;
-                case ProtocolType.lfc80: protocol = new LFC80(connection, this.protocolSettings); break;
-                case ProtocolType.lhm: protocol = new LHM(connection, this.protocolSettings); break;
-                case ProtocolType.tldmm: protocol = new TLDMM(connection, this.protocolSettings); break;
-                case ProtocolType.tldmm2: protocol = new TLDMM2(connection, this.protocolSettings); break;
-                case ProtocolType.lpc300: protocol = new LPC300(connection, this.protocolSettings); break;
-                case ProtocolType.Scpi: protocol = new Lanrelia.IO.Embedded.Protocols.Scpi(connection, this.protocolSettings); break;
-                case ProtocolType.Pm111: protocol = new PM111(connection, this.protocolSettings); break;
-                case ProtocolType.Pm111Battery: protocol = new PM111Battery(connection, this.protocolSettings); break;
+                case ProtocolType.DALNELIO80: protocol = new DALNELIO80(connection, this.protocolSettings); break;
+                case ProtocolType.LFC80: protocol = new LFC80(connection, this.protocolSettings); break;
+                case ProtocolType.LHM: protocol = new LHM(connection, this.protocolSettings); break;
+                case ProtocolType.TLDMM: protocol = new TLDMM(connection, this.protocolSettings); break;
+                case ProtocolType.TLDMM2: protocol = new TLDMM2(connection, this.protocolSettings); break;
+                case ProtocolType.LPC300: protocol = new LPC300(connection, this.protocolSettings); break;
+                case ProtocolType.SCPI: protocol = new Lanrelia.IO.Embedded.Protocols.Scpi(connection, this.protocolSettings); break;
+                case ProtocolType.PM111: protocol = new PM111(connection, this.protocolSettings); break;
+                case ProtocolType.PM111_Battery: protocol = new PM111Battery(connection, this.protocolSettings); break;
                 default:
                     break;
             }
@@ -71,11 +71,11 @@ namespace DALNELIO.COM.Universal.Services
 
         public List<LrCalRecord> DownloadData(CancellationToken cancellationToken)
         {
-            // Relies on the enum order: only the types declared from dalnelio80 to lpc300 are cast to
+            // Relies on the enum order: only the types declared from DALNELIO80 to LPC300 are cast to
             // LrCal for stored-data download, so reordering ProtocolType changes which devices can
             // download. Other types get an empty list.
-            if ((int)device.Protocol >= (int)ProtocolType.dalnelio80 &&
-                (int)device.Protocol <= (int)ProtocolType.lpc300)
+            if ((int)device.Protocol >= (int)ProtocolType.DALNELIO80 &&
+                (int)device.Protocol <= (int)ProtocolType.LPC300)
             {
                 return ((LrCal)protocol)?.ReadStoredData(cancellationToken);
             }
@@ -101,17 +101,17 @@ namespace DALNELIO.COM.Universal.Services
         {
             switch (device.Protocol)
             {
-                case ProtocolType.dalnelio80:
-                case ProtocolType.lfc80:
-                case ProtocolType.lhm:
-                case ProtocolType.tldmm:
-                case ProtocolType.tldmm2:
+                case ProtocolType.DALNELIO80:
+                case ProtocolType.LFC80:
+                case ProtocolType.LHM:
+                case ProtocolType.TLDMM:
+                case ProtocolType.TLDMM2:
                     return new LrCalDataValue(new byte[0], new Dictionary<int, (Lanrelia.IO.Embedded.Units.PhysicalUnit physicalUnit, Lanrelia.Infrastructure.Units.PhysicalPrefix prefix)>(), Lanrelia.IO.Embedded.Units.PhysicalUnit.Pa, default(Lanrelia.Infrastructure.Units.PhysicalPrefix));
-                case ProtocolType.Scpi:
-                case ProtocolType.lpc300:
+                case ProtocolType.SCPI:
+                case ProtocolType.LPC300:
                     return new Lanrelia.IO.Embedded.Protocols.SCPI.ScpiDataValue(0.0M, Lanrelia.IO.Embedded.Units.PhysicalUnit.Pa, default(Lanrelia.Infrastructure.Units.PhysicalPrefix), Lanrelia.IO.Embedded.Units.PhysicalUnit.Pa, default(Lanrelia.Infrastructure.Units.PhysicalPrefix));
-                case ProtocolType.Pm111:
-                case ProtocolType.Pm111Battery:
+                case ProtocolType.PM111:
+                case ProtocolType.PM111_Battery:
                     return new ModbusDataValue(0.0f, Lanrelia.IO.Embedded.Units.PhysicalUnit.Pa, default(Lanrelia.Infrastructure.Units.PhysicalPrefix), Lanrelia.IO.Embedded.Units.PhysicalUnit.Pa, default(Lanrelia.Infrastructure.Units.PhysicalPrefix));
                 default: return null;
             }

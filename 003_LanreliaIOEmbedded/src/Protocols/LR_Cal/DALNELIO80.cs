@@ -15,7 +15,7 @@ namespace Lanrelia.IO.Embedded.Protocols.LR_Cal
         /// <summary>
         /// Pressure unit codes as they appear in the DALNELIO80 log header's two-digit unit field.
         /// </summary>
-        public override IDictionary<int, (PhysicalUnit unit, PhysicalPrefix prefix)> UnitsMapping { get; protected set; } = new Dictionary<int, (PhysicalUnit unit, PhysicalPrefix prefix)>
+        public override IDictionary<int, (PhysicalUnit, PhysicalPrefix)> UnitsMapping { get; protected set; } = new Dictionary<int, (PhysicalUnit, PhysicalPrefix)>
         {
             { 0, (PhysicalUnit.Bar, PhysicalPrefix.Base) },
             { 1, (PhysicalUnit.Bar, PhysicalPrefix.Milli) },

@@ -15,7 +15,7 @@ namespace Lanrelia.IO.Embedded.Protocols.LR_Cal
         /// <summary>
         /// Torque unit codes taken from the single unit digit in the LFC80 header.
         /// </summary>
-        public override IDictionary<int, (PhysicalUnit unit, PhysicalPrefix prefix)> UnitsMapping { get; protected set; } = new Dictionary<int, (PhysicalUnit unit, PhysicalPrefix prefix)>
+        public override IDictionary<int, (PhysicalUnit, PhysicalPrefix)> UnitsMapping { get; protected set; } = new Dictionary<int, (PhysicalUnit, PhysicalPrefix)>
         {
             { 0, (PhysicalUnit.NewtonMeter, PhysicalPrefix.Base) },
             { 1, (PhysicalUnit.NewtonMeter, PhysicalPrefix.Deca)},

@@ -16,7 +16,7 @@ namespace Lanrelia.IO.Embedded.Protocols.LR_Cal
         /// LHM replies name their unit as text, so lookup is by exact, case-sensitive string. Any
         /// spelling not listed here has no mapping.
         /// </summary>
-        public override IDictionary<string, (PhysicalUnit unit, PhysicalPrefix prefix)> UnitsNames { get; protected set; } = new Dictionary<string, (PhysicalUnit unit, PhysicalPrefix prefix)>
+        public override IDictionary<string, (PhysicalUnit, PhysicalPrefix)> UnitsNames { get; protected set; } = new Dictionary<string, (PhysicalUnit, PhysicalPrefix)>
         {
             { "bar", (unit: PhysicalUnit.Bar, prefix: PhysicalPrefix.Base)},
             { "mbar", (unit: PhysicalUnit.Bar, prefix: PhysicalPrefix.Milli)},

@@ -2,7 +2,6 @@ using Lanrelia.Infrastructure;
 using Lanrelia.IO.Embedded.Readers;
 using Lanrelia.IO.Embedded.Units;
 using Lanrelia.Infrastructure.Units;
-using Lanrelia.Infrastructure.Validation;
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -260,7 +259,7 @@ namespace Lanrelia.IO.Embedded.Protocols.LR_Cal
       // First record is requested with "L600000", later ones with "@", and "$" asks for the same
       // record again after a bad reply.
       var record = GetData<LrCalRecord>("L600000", "$", "", header.BytesToTransit,
-          (data) => new LrCalRecord(data, logRecordNumber: 0, date: header.Date, unit: header.Unit));
+          (data) => new LrCalRecord(data, recordIndex: 0, recordDate: header.Date, unit: header.Unit));
 
       for (int i = 0; i < header.NumberOfRecords; i++)
       {
@@ -271,7 +270,7 @@ namespace Lanrelia.IO.Embedded.Protocols.LR_Cal
         if (i > 0)
         {
           record = GetData<LrCalRecord>("@", "$", "", header.BytesToTransit,
-            (data) => new LrCalRecord(data, logRecordNumber: i, date: recordDate, unit: header.Unit));
+            (data) => new LrCalRecord(data, recordIndex: i, recordDate: recordDate, unit: header.Unit));
         }
 
         // Records still invalid after retries are kept; only null results are dropped.

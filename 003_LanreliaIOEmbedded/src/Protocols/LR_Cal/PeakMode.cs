@@ -1,5 +1,3 @@
-using Lanrelia.Infrastructure.Exceptions;
-
 namespace Lanrelia.IO.Embedded.Protocols.LR_Cal
 {
     /// <summary>
