@@ -8,7 +8,7 @@ namespace DALNELIO.COM.Universal.WPF.Converters
   public class PeakModeToVisibilityConverter : IValueConverter
   {
     /// <summary>
-    /// Parameter is two characters: "+" shows for Min and "-" shows for Max; an "h" second
+    /// Parameter is two characters: "+" shows for Positive and "-" shows for Negative; an "h" second
     /// character hides instead of collapsing. A parameter shorter than two characters throws.
     /// </summary>
     public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
@@ -20,9 +20,9 @@ namespace DALNELIO.COM.Universal.WPF.Converters
       if (value is PeakMode mode)
       {
 
-        if (mode == PeakMode.Min && option1 == "+")
+        if (mode == PeakMode.Positive && option1 == "+")
           return Visibility.Visible;
-        if (mode == PeakMode.Max && option1 == "-")
+        if (mode == PeakMode.Negative && option1 == "-")
           return Visibility.Visible;
       }
 

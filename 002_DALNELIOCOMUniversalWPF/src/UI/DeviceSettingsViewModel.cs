@@ -44,23 +44,23 @@ namespace DALNELIO.COM.Universal.WPF.UI
                     return;
 
                 device.Protocol = value;
-                // A port already in use by any of the four serial-port protocols is cleared, so
-                // the device never shares a port with one of them; the user has to pick a port
+                // A port already in use by any of the four channel-reading protocols is cleared,
+                // so the device never shares a port with one of them; the user has to pick a port
                 // again.
-                if (templateService.GetAllUsedPortsForProtocol(ProtocolType.Modbus)
-                    .Concat(templateService.GetAllUsedPortsForProtocol(ProtocolType.DemPumpRegalPmaV))
-                    .Concat(templateService.GetAllUsedPortsForProtocol(ProtocolType.DemPumpHidrive))
-                    .Concat(templateService.GetAllUsedPortsForProtocol(ProtocolType.DemPumpRegalMedoroV))
+                if (templateService.GetAllUsedPortsForProtocol(ProtocolType.SCPI)
+                    .Concat(templateService.GetAllUsedPortsForProtocol(ProtocolType.LPC300))
+                    .Concat(templateService.GetAllUsedPortsForProtocol(ProtocolType.PM111))
+                    .Concat(templateService.GetAllUsedPortsForProtocol(ProtocolType.PM111_Battery))
                     .Contains(device.SerialPortSettings.Port))
                 {
                     device.SerialPortSettings.Port = null;
                 }
 
-                // These two protocols need even parity and every other protocol needs none, so
-                // switching protocol always rewrites parity and overrides any parity the user
+                // The two Modbus protocols need even parity and every other protocol needs none,
+                // so switching protocol always rewrites parity and overrides any parity the user
                 // chose earlier.
-                if (value == ProtocolType.DemPumpRegalMedoroV ||
-                    value == ProtocolType.DemPumpHidrive)
+                if (value == ProtocolType.PM111 ||
+                    value == ProtocolType.PM111_Battery)
                 {
                     device.SerialPortSettings.SetParity(Parity.Even);
                 }
@@ -105,11 +105,11 @@ namespace DALNELIO.COM.Universal.WPF.UI
         // all channels and protocols that can be selected by user
         public List<int> AvailableChannels { get; } = new List<int>() { 1, 2 };
         public List<ProtocolType> AvailableProtocols { get; } = new List<ProtocolType>() {
-            ProtocolType.Amp1Factor, ProtocolType.Amp2Factor,
-            ProtocolType.Calibration, ProtocolType.Conversion,
-            ProtocolType.VoltageDecoder, ProtocolType.DemPumpRegalPmaV,
-            ProtocolType.Modbus, ProtocolType.DemPumpHidrive,
-            ProtocolType.DemPumpRegalMedoroV,
+            ProtocolType.SCPI, ProtocolType.PM111,
+            ProtocolType.PM111_Battery, ProtocolType.DALNELIO80,
+            ProtocolType.LFC80, ProtocolType.LHM,
+            ProtocolType.TLDMM, ProtocolType.TLDMM2,
+            ProtocolType.LPC300,
         };
 
         // the possible units based on the currently loaded one
@@ -321,16 +321,16 @@ namespace DALNELIO.COM.Universal.WPF.UI
         /// <summary>
         /// indicates if multiple channels can be selected in the settings page
         /// </summary>
-        public bool IsMultiChannel => SelectedProtocol == ProtocolType.DemPumpRegalPmaV ||
-            SelectedProtocol == ProtocolType.DemPumpHidrive ||
-            SelectedProtocol == ProtocolType.DemPumpRegalMedoroV ||
-            SelectedProtocol == ProtocolType.Modbus;
+        public bool IsMultiChannel => SelectedProtocol == ProtocolType.SCPI ||
+            SelectedProtocol == ProtocolType.LPC300 ||
+            SelectedProtocol == ProtocolType.PM111 ||
+            SelectedProtocol == ProtocolType.PM111_Battery;
 
         /// <summary>
-        /// True only for the two even-parity protocols; plain Modbus is not included here.
+        /// True only for the two even-parity Modbus protocols, the ones read at an address.
         /// </summary>
-        public bool IsModbus => SelectedProtocol == ProtocolType.DemPumpRegalMedoroV ||
-            SelectedProtocol == ProtocolType.DemPumpHidrive;
+        public bool IsModbus => SelectedProtocol == ProtocolType.PM111 ||
+            SelectedProtocol == ProtocolType.PM111_Battery;
 
         private readonly Device device;
         

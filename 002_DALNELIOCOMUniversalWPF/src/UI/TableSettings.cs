@@ -8,7 +8,7 @@ namespace DALNELIO.COM.Universal.WPF.UI
         /// Assigns through the property setters, so the values are stored under the same keys the
         /// getters read.
         /// </summary>
-        public TableSettings(int ethalonRows, int numberOfCycles, int numberOfRecords)
+        public TableSettings(int ethalonRows, int numberOfCycles = 1, int numberOfRecords = 0)
         {
             EthalonRows = ethalonRows;
             NumberOfCycles = numberOfCycles;

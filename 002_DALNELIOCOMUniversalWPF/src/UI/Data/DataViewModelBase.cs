@@ -1,6 +1,5 @@
 using DALNELIO.COM.Universal.Models;
 using DALNELIO.COM.Universal.Services;
-using DALNELIO.COM.Universal.WPF.UI.Comm;
 using Lanrelia.Infrastructure;
 
 namespace DALNELIO.COM.Universal.WPF.UI.Data

@@ -1,4 +1,3 @@
-using DALNELIO.COM.Communication.Infrastructure;
 using DALNELIO.COM.Universal.Models;
 using DALNELIO.COM.Universal.Services;
 using DALNELIO.COM.Universal.WPF.UI.Common;
