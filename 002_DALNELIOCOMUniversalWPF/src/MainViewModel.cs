@@ -1,5 +1,6 @@
 using DALNELIO.COM.Universal.Services;
 using DALNELIO.COM.Universal.WPF.UI;
+using DALNELIO.COM.Universal.WPF.UI.Data;
 using Lanrelia.Infrastructure;
 using Lanrelia.UI.WPF;
 using System;
@@ -73,6 +74,13 @@ namespace DALNELIO.COM.Universal.WPF
             {
                 var window = new SettingsWindow();
                 window.ShowDialog();
+            });
+            // A memory table has no note columns and is taken out of the tabs by its close button.
+            AddMemoryTableCommand = new RelayCommand(x =>
+            {
+                var memory = new MemorySourceViewModel("Memory", 0, m => DataSources.Remove(m));
+                DataSources.Add(memory);
+                SelectedDataSource = memory;
             });
 
             SetWindowName();
@@ -157,6 +165,7 @@ namespace DALNELIO.COM.Universal.WPF
         public ICommand AboutCommand { get; }
         public ICommand SettingsCommand { get; }
         public ICommand AddDeviceCommand { get; }
+        public ICommand AddMemoryTableCommand { get; }
         public ICommand ShowTemplateDialogCommand { get; }
         public ICommand SaveTemplateCommand { get; }
         public ICommand SaveAsTemplateCommand { get; }
