@@ -7,6 +7,7 @@ using Lanrelia.IO.Embedded.Protocols.LR_Cal;
 using Lanrelia.IO.Embedded.Serial;
 using Lanrelia.IO.Embedded.Units;
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -23,6 +24,7 @@ namespace DALNELIO.COM.Universal.Tests
     {
         private readonly string folder = Path.Combine(Path.GetTempPath(), "serial-" + Guid.NewGuid().ToString("N"));
         private readonly Process socat;
+        private readonly List<SerialPortConnection> connections = new List<SerialPortConnection>();
 
         public SerialLine(string protocol)
         {
@@ -59,11 +61,13 @@ namespace DALNELIO.COM.Universal.Tests
             var connection = new SerialPortConnection();
             connection.Connect(new SerialPortSettings { Port = DevicePort, Speed = 9600 });
             Assert.True(connection.IsConnected);
+            connections.Add(connection);
             return connection;
         }
 
         public void Dispose()
         {
+            connections.ForEach(x => x.Dispose());
             Instrument.Dispose();
             socat.Kill();
             socat.WaitForExit();
@@ -157,21 +161,13 @@ namespace DALNELIO.COM.Universal.Tests
             line.Instrument.IntervalSeconds = 90;
             line.Instrument.Records.AddRange(Enumerable.Range(0, 42).Select(i => (i, (float)i)));
             line.Instrument.Measuring = true;
-            var connection = line.Connection();
-            var protocol = new TLDMM2(connection, new ProtocolSettings());
+            var protocol = new TLDMM2(line.Connection(), new ProtocolSettings());
 
-            try
-            {
-                Assert.Equal(TimeSpan.FromSeconds(90), protocol.GetMeasurementInteval());
-                Assert.Equal(42, protocol.GetRecordsCount());
-                Assert.True(protocol.IsMeasurementRunning());
-                line.Instrument.Measuring = false;
-                Assert.False(protocol.IsMeasurementRunning());
-            }
-            finally
-            {
-                connection.Dispose();
-            }
+            Assert.Equal(TimeSpan.FromSeconds(90), protocol.GetMeasurementInteval());
+            Assert.Equal(42, protocol.GetRecordsCount());
+            Assert.True(protocol.IsMeasurementRunning());
+            line.Instrument.Measuring = false;
+            Assert.False(protocol.IsMeasurementRunning());
         }
 
         [Fact]
@@ -239,15 +235,8 @@ namespace DALNELIO.COM.Universal.Tests
             var protocol = new PM111Battery(connection, new ProtocolSettings());
             var valueItem = new MemoryItem { DataAddress = 0x12, ReadCommand = 0x46, DataType = DataType.Float };
 
-            try
-            {
-                Assert.True(protocol.WriteData(7.5f, connection, valueItem, 1));
-                Assert.Equal(7.5, protocol.ReadCurrentValue(1, 1).Value.Value);
-            }
-            finally
-            {
-                connection.Dispose();
-            }
+            Assert.True(protocol.WriteData(7.5f, connection, valueItem, 1));
+            Assert.Equal(7.5, protocol.ReadCurrentValue(1, 1).Value.Value);
         }
 
         [Fact]
