@@ -171,12 +171,19 @@ namespace DALNELIO.COM.Universal.Tests
         [Fact]
         public void TemplatesOfOneNameGetNumberedFiles()
         {
-            storage.StoreTemplate(new Template("twin"));
+            var first = new Template("twin");
+            storage.StoreTemplate(first);
             storage.StoreTemplate(new Template("twin"));
             storage.StoreTemplate(new Template("a/b"));
 
             var files = Directory.GetFiles(templates).Except(templatesBefore).Select(Path.GetFileName).OrderBy(x => x, StringComparer.Ordinal);
             Assert.Equal(new[] { "a_b.tmpl", "twin.tmpl", "twin_2.tmpl" }, files);
+
+            // With the first file gone, a third twin takes the next free number.
+            storage.DeleteTemplate(first);
+            storage.StoreTemplate(new Template("twin"));
+            files = Directory.GetFiles(templates).Except(templatesBefore).Select(Path.GetFileName).OrderBy(x => x, StringComparer.Ordinal);
+            Assert.Equal(new[] { "a_b.tmpl", "twin_2.tmpl", "twin_3.tmpl" }, files);
         }
 
         [Fact]

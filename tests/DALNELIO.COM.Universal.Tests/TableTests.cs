@@ -35,19 +35,24 @@ namespace DALNELIO.COM.Universal.Tests
             var (list, _) = Table(2);
 
             var columns = ((ITypedList)list).GetItemProperties(null);
-            Assert.Equal(new[] { "Note", "p10", "p20", "p11", "p21" }, columns.Cast<PropertyDescriptor>().Select(x => x.Name));
+            Assert.Equal(new[] { "Note0", "p10", "p20", "p11", "p21" }, columns.Cast<PropertyDescriptor>().Select(x => x.Name));
             Assert.Equal(new[] { "Note", "p1", "p2", "p1", "p2" }, columns.Cast<PropertyDescriptor>().Select(x => x.DisplayName));
 
             var record = list[1];
             var properties = TypeDescriptor.GetProperties(record);
-            properties["Note"].SetValue(record, "first point");
+            properties["Note0"].SetValue(record, "first point");
             properties["p21"].SetValue(record, 2.34567);
 
             Assert.Equal(5, record.DeviceData.Count);
-            Assert.Equal("first point", properties["Note"].GetValue(record));
+            Assert.Equal("first point", properties["Note0"].GetValue(record));
             Assert.Equal("2.346", properties["p21"].GetValue(record));
             Assert.Null(properties["p10"].GetValue(record));
             Assert.Empty(list[0].DeviceData);
+
+            // Each note column binds to its own cell.
+            var notes = new Record(new RecordStructure(2, "Note", 1));
+            TypeDescriptor.GetProperties(notes)["Note1"].SetValue(notes, "second");
+            Assert.Equal(new[] { null, "second" }, notes.DeviceData.Select(x => x.Note));
         }
 
         [Fact]
@@ -71,7 +76,7 @@ namespace DALNELIO.COM.Universal.Tests
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
             var (list, structure) = Table(3);
             var properties = TypeDescriptor.GetProperties(list[0]);
-            properties["Note"].SetValue(list[0], "10 bar");
+            properties["Note0"].SetValue(list[0], "10 bar");
             properties["p10"].SetValue(list[0], 9.96);
             properties["p21"].SetValue(list[0], 10.0123);
             properties["p11"].SetValue(list[2], 1.5);

@@ -6,7 +6,7 @@ namespace DALNELIO.COM.Universal.Models
 {
     /// <summary>
     /// Exposes one device's reference note, picked by index, as an editable string column on a
-    /// Record.
+    /// Record. The name carries the index; the display name is the structure's CustomRowsName.
     /// </summary>
     public class EthalonPropertyDescriptor : PropertyDescriptor
     {
@@ -27,7 +27,7 @@ namespace DALNELIO.COM.Universal.Models
 
         public override bool SupportsChangeEvents => true;
 
-        public override string DisplayName => Name;
+        public override string DisplayName => record.RecordStructure.CustomRowsName;
 
         public string Color { get { return "#FFFFFF"; } }
 

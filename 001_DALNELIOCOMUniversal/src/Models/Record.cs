@@ -105,7 +105,7 @@ namespace DALNELIO.COM.Universal.Models
             {
                 for (int i = 0; i < recordStructure.CustomRows; i++)
                 {
-                    propertyDescriptorCollection.Add(new EthalonPropertyDescriptor(record, recordStructure.CustomRowsName, i));
+                    propertyDescriptorCollection.Add(new EthalonPropertyDescriptor(record, recordStructure.CustomRowsName + i.ToString(), i));
                 }
                 for (int valueId = 0; valueId < this.recordStructure.ValuesPerDevice; valueId++)
                 {

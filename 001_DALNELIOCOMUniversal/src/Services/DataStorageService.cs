@@ -223,8 +223,9 @@ namespace DALNELIO.COM.Universal.Services
 
         /// <summary>
         /// The suffix is the count of files starting with the name plus one. Example: "Test.tmpl"
-        /// and "Test_2.tmpl" exist, so a new "Test" becomes "Test_3.tmpl". Names that merely share
-        /// a prefix, like "Tester", raise the count too.
+        /// and "Test_2.tmpl" exist, so a new "Test" becomes "Test_3.tmpl"; a suffix whose file
+        /// already exists is skipped for the next free one. Names that merely share a prefix, like
+        /// "Tester", raise the count too.
         /// </summary>
         private string GetFilenameForTemplate(Template template)
         {
@@ -232,6 +233,10 @@ namespace DALNELIO.COM.Universal.Services
             var filesCount = Directory.GetFiles(this.templatesLocation, sanitized + "*").Count();
             if (filesCount > 0)
             {
+                while (File.Exists(Path.Combine(this.templatesLocation, String.Format("{0}_{1}{2}", sanitized, filesCount + 1, this.templateExtension))))
+                {
+                    filesCount++;
+                }
                 sanitized += String.Format("_{0}", filesCount + 1);
             }
             return sanitized + this.templateExtension;
