@@ -89,10 +89,13 @@ namespace DALNELIO.COM.Universal.WPF.UI.Data
 
     private void DeviceViewModel_ValueChanged(object sender, IProtocolData e)
     {
-      if (shouldIntegrate)
+      lock (data)
       {
-        // Keys are seeded only in Log, so a sender missing from data would throw here.
-        data[sender].Add(e);
+        // Keys are seeded only in Log, so readings of devices outside this table are skipped.
+        if (shouldIntegrate && data.TryGetValue(sender, out var samples))
+        {
+          samples.Add(e);
+        }
       }
     }
 
@@ -105,12 +108,18 @@ namespace DALNELIO.COM.Universal.WPF.UI.Data
 
     private void IntervalTimer_Elapsed(object sender, ElapsedEventArgs e)
     {
-      Log();
+      lock (data)
+      {
+        Log();
+      }
     }
 
     private void IntegrationTimer_Elapsed(object sender, ElapsedEventArgs e)
     {
-      Integrate();
+      lock (data)
+      {
+        Integrate();
+      }
     }
 
     private void Integrate()
@@ -200,6 +209,18 @@ namespace DALNELIO.COM.Universal.WPF.UI.Data
 
     private void Log()
     {
+      // With an integration window no shorter than the interval there is no room to wait, so the
+      // window that this tick ends is closed right away and a new one starts; closing it may stop
+      // logging once the table is full.
+      if (shouldIntegrate && Interval.TotalMilliseconds <= Integration.TotalMilliseconds)
+      {
+        Integrate();
+        if (!intervalTimer.Enabled)
+        {
+          return;
+        }
+      }
+
       data.Clear();
 
       foreach (var deviceViewModel in tableViewModel.Devices)
@@ -213,17 +234,10 @@ namespace DALNELIO.COM.Universal.WPF.UI.Data
       }
 
       shouldIntegrate = true;
-      // With an integration window no shorter than the interval there is no room to wait, so the
-      // previous window is closed right away and a new one starts.
+      start = DateTimeOffset.UtcNow;
       if (Interval.TotalMilliseconds > Integration.TotalMilliseconds)
       {
-        start = DateTimeOffset.UtcNow;
         integrationTimer.Start();
-      }
-      else
-      {
-        Integrate();
-        start = DateTimeOffset.UtcNow;
       }
     }
   }

@@ -60,6 +60,7 @@ namespace DALNELIO.COM.Universal.WPF.UI.Data
       foreach (var c in MainViewModel.Devices)
       {
         c.DeviceSettingsViewModel.PropertyChanged += DeviceSettingsViewModel_PropertyChanged;
+        trackedDeviceSettingsViewModels.Add(c.DeviceSettingsViewModel);
       }
 
       MainViewModel.Devices.CollectionChanged += Devices_CollectionChanged;
