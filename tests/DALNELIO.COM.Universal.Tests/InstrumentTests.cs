@@ -168,6 +168,7 @@ namespace DALNELIO.COM.Universal.Tests
             Assert.True(protocol.IsMeasurementRunning());
             line.Instrument.Measuring = false;
             Assert.False(protocol.IsMeasurementRunning());
+            Assert.False(new LrCalValue(System.Text.Encoding.ASCII.GetBytes("L2S00x042\r"), 2).IsValid);
         }
 
         [Fact]
@@ -189,6 +190,11 @@ namespace DALNELIO.COM.Universal.Tests
             service.ClearLoadedUnits();
             var second = service.GetData(2, 0);
             Assert.Equal((-0.0015, PhysicalUnit.Voltage), (second.Value.Value, second.Value.Unit));
+            Assert.Equal(PhysicalUnit.Current, service.GetData(1, 0).Value.Unit);
+
+            // A reply that never parses is an error, not a zero reading.
+            line.Instrument.Readings[0] = double.NaN;
+            Assert.Throws<Lanrelia.IO.Embedded.InvalidDataException>(() => service.GetData(1, 0));
         }
 
         [Fact]
@@ -207,8 +213,13 @@ namespace DALNELIO.COM.Universal.Tests
             Assert.Equal((4125, PhysicalUnit.Microampere), (Math.Round(first.Value.Value, 6), first.Value.Unit));
 
             var protocol = new LPC300(line.Connection(), new ProtocolSettings());
+            protocol.ReadCurrentValue(1, 0, PhysicalUnit.None);
             var second = protocol.ReadCurrentValue(2, 0, PhysicalUnit.F, PhysicalPrefix.None);
             Assert.Equal((70.7, PhysicalUnit.Fahrenheit), (Math.Round(second.Value.Value, 6), second.Value.Unit));
+
+            line.Instrument.UnitCodes[1] = 3;
+            protocol.ClearLoadedUnits();
+            Assert.Equal(PhysicalUnit.Percent, protocol.ReadCurrentValue(2, 0, PhysicalUnit.None).Value.Unit);
         }
 
         [Fact]
@@ -222,6 +233,7 @@ namespace DALNELIO.COM.Universal.Tests
             device.Address = 3;
             using var service = SerialLine.Connect(device);
 
+            service.GetData(1, device.Address);
             var value = service.GetData(2, device.Address);
 
             Assert.Equal((12.75, PhysicalUnit.Ampere, PhysicalPrefix.Milli), (value.Value.Value, value.Value.Unit, value.Value.Prefix));
@@ -268,8 +280,7 @@ namespace DALNELIO.COM.Universal.Tests
 
             service.ClearLoadedUnits();
             line.Instrument.CorruptReplies = 6;
-            value = service.GetData(1, 0);
-            Assert.Equal((0, PhysicalUnit.None), (value.Value.Value, value.Value.Unit));
+            Assert.Throws<Lanrelia.IO.Embedded.InvalidDataException>(() => service.GetData(1, 0));
         }
 
         [Fact]
@@ -299,6 +310,13 @@ namespace DALNELIO.COM.Universal.Tests
             Assert.Equal(0.00025, secondService.GetData(1, 0).Value.Value, 12);
             firstService.Dispose();
             Assert.Equal(0.00025, secondService.GetData(1, 0).Value.Value, 12);
+            secondService.Dispose();
+
+            // Connecting again hands the port held before back to the pool.
+            var connection = line.Connection();
+            connection.Connect(new SerialPortSettings { Port = line.DevicePort, Speed = 9600 });
+            connection.Dispose();
+            Assert.DoesNotContain(SerialPortPool.Instance.Allocated, x => x.Port == line.DevicePort);
         }
     }
 }

@@ -20,14 +20,14 @@ namespace Lanrelia.IO.Embedded.Protocols
 		private static QueuedMultiLock queuedLock = new QueuedMultiLock();
 
 		/// <summary>
-		/// Physical units.
+		/// Physical units, one per channel.
 		/// </summary>
-		private PhysicalUnit physicalUnit = PhysicalUnit.None;
+		private PhysicalUnit[] physicalUnit = { PhysicalUnit.None, PhysicalUnit.None };
 
 		/// <summary>
-		/// Unit prefix.
+		/// Unit prefixes, one per channel.
 		/// </summary>
-		private PhysicalPrefix unitPrefix = PhysicalPrefix.None;
+		private PhysicalPrefix[] unitPrefix = { PhysicalPrefix.None, PhysicalPrefix.None };
 
 		/// <summary>
 		/// Initializes a new instance of the <see cref="Modbus"/>
@@ -73,7 +73,7 @@ namespace Lanrelia.IO.Embedded.Protocols
 			// Only the unit is reset, but that is enough to make the next read fetch both unit and
 			// prefix again. The prefix keeps its old value if the new code is unknown.
 			base.ClearLoadedUnits();
-			physicalUnit = PhysicalUnit.None;
+			physicalUnit = new[] { PhysicalUnit.None, PhysicalUnit.None };
 		}
 
 		/// <summary>
@@ -92,33 +92,33 @@ namespace Lanrelia.IO.Embedded.Protocols
 				throw new ArgumentOutOfRangeException("channel must be between 1 and 2");
 			}
 
-			// Unit and prefix are read once and cached. A unit code missing from UnitsNames leaves
-			// None, so both are read again on the next call.
-			if (physicalUnit == PhysicalUnit.None)
+			// Each channel's unit and prefix are read once and cached. A unit code missing from
+			// UnitsNames leaves None, so both are read again on the next call.
+			if (physicalUnit[channel - 1] == PhysicalUnit.None)
 			{
 				var rawUnit = GetData(UnitItem[channel - 1], data => (int?)data, address);
 
 				if (rawUnit != null && UnitsNames.ContainsKey(rawUnit.Value))
 				{
-					physicalUnit = UnitsNames[rawUnit.Value];
+					physicalUnit[channel - 1] = UnitsNames[rawUnit.Value];
 				}
 
 				var rawCoefficient = GetData(UnitCoefficient[channel - 1], data => (int?)data, address);
 
 				if (rawCoefficient != null && PrefixNames.ContainsKey(rawCoefficient.Value))
 				{
-					unitPrefix = PrefixNames[rawCoefficient.Value];
+					unitPrefix[channel - 1] = PrefixNames[rawCoefficient.Value];
 				}
 			}
 
 			// Unboxing to float needs a boxed float. Any other parsed type throws inside GetData
-			// and counts as a failed attempt.
-			var data = GetData(ValueItem[channel - 1], addr => (float)addr, address);
+			// and counts as a failed attempt; when every attempt fails no value is read.
+			var data = GetData(ValueItem[channel - 1], addr => (float?)addr, address) ?? throw new InvalidDataException();
 
 			return new ModbusDataValue(
 				data,
-				physicalUnit,
-				unitPrefix,
+				physicalUnit[channel - 1],
+				unitPrefix[channel - 1],
 				targetUnit,
 				targetPrefix);
 		}
@@ -145,7 +145,7 @@ namespace Lanrelia.IO.Embedded.Protocols
 
 				// A bad reply or any exception moves on to the next attempt. After RetryCount
 				// failures, or with no attempt when it is zero, default(T) is returned: null for
-				// int?, 0 for float.
+				// int? and float?.
 				for (int i = 0; i < settings.RetryCount; i++)
 				{
 					try

@@ -33,7 +33,7 @@ namespace Lanrelia.IO.Embedded.Protocols
             {"NON", PhysicalUnit.None }
         };
 
-        PhysicalUnit physicalUnit;
+        PhysicalUnit[] physicalUnit = new PhysicalUnit[2];
         PhysicalPrefix physicalPrefix;
         public Scpi(IConnection connection, ProtocolSettings settings) : base(connection, settings)
         {
@@ -43,7 +43,7 @@ namespace Lanrelia.IO.Embedded.Protocols
         public override void ClearLoadedUnits()
         {
             base.ClearLoadedUnits();
-            physicalUnit = PhysicalUnit.Unknown;
+            physicalUnit = new PhysicalUnit[2];
         }
 
         public override IProtocolData ReadCurrentValue(int channel, int address, PhysicalUnit targetUnit = 0, PhysicalPrefix targetPrefix = 0)
@@ -52,15 +52,15 @@ namespace Lanrelia.IO.Embedded.Protocols
             {
                 throw new ArgumentOutOfRangeException("channel must be between 1 and 2");
             }
-            // The function is queried once and cached until ClearLoadedUnits resets it. An
-            // unrecognised reply leaves Unknown, so the next read queries again.
-            if (physicalUnit == PhysicalUnit.Unknown)
+            // Each channel's function is queried once and cached until ClearLoadedUnits resets it.
+            // An unrecognised reply leaves Unknown, so the next read queries again.
+            if (physicalUnit[channel - 1] == PhysicalUnit.Unknown)
             {
                 var unitString = GetData<string> ($"SENS:FUNC{channel}?", data => Encoding.ASCII.GetString(data)).Trim();
 
                 if (UnitsNames.ContainsKey(unitString))
                 {
-                    physicalUnit = UnitsNames[unitString];
+                    physicalUnit[channel - 1] = UnitsNames[unitString];
                 }
 
                 physicalPrefix = PhysicalPrefix.None;
@@ -68,11 +68,12 @@ namespace Lanrelia.IO.Embedded.Protocols
 
             // Float style with invariant culture accepts exponent forms such as "1.5E-3" whatever
             // the local culture.
-            return new ScpiDataValue(GetData<decimal> ($"VAL{channel}?", data => decimal.Parse (Encoding.ASCII.GetString (data), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture)), physicalUnit, physicalPrefix, targetUnit, targetPrefix);
+            return new ScpiDataValue(GetData<decimal> ($"VAL{channel}?", data => decimal.Parse (Encoding.ASCII.GetString (data), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture)), physicalUnit[channel - 1], physicalPrefix, targetUnit, targetPrefix);
         }
 
         /// <summary>
-        /// The default 13 matches the '\r' that ConstructMessage appends.
+        /// The default 13 matches the '\r' that ConstructMessage appends. Throws
+        /// InvalidDataException when no attempt gives a reply the parser reads.
         /// </summary>
         protected T GetData<T>(string command, Func<byte[], T> func, byte endOfLineSymbol = 13)
         {
@@ -109,8 +110,8 @@ namespace Lanrelia.IO.Embedded.Protocols
             {
                 queuedLock.Exit(connection.Id);
             }
-            // Reached only when every attempt failed to parse: default(T), so 0 for decimal.
-            return default(T);
+            // Reached only when every attempt failed to parse.
+            throw new InvalidDataException();
         }
 
         protected virtual byte[] ConstructMessage(string command)

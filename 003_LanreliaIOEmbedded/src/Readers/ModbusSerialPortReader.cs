@@ -94,12 +94,14 @@ namespace Lanrelia.IO.Embedded.Readers
                         }
 
                         // The task faults and the loop ends only when every item in one pass
-                        // failed. The count compared is that of the dictionary passed to the Start
-                        // call that began the loop, not the merged set.
-                        if(errorCount >= itemsToListen.Count)
+                        // failed, so a later Start polls again.
+                        if(errorCount >= this.itemsToListen.Count)
                         {
                             if(!cancellationToken.Token.IsCancellationRequested)
+                            {
+                                IsListening = false;
                                 throw error;
+                            }
                         }
                     }
                 }, cancellationToken.Token);

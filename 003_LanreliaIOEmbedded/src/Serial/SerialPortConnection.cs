@@ -38,7 +38,7 @@ namespace Lanrelia.IO.Embedded.Serial
                 {
                     // Reconnect first if the configured port came back, then drop the connection
                     // if its port is no longer listed.
-                    if (!IsConnected && SerialPortWatcher.Instance.ComPorts.Contains(settings.Port))
+                    if (!IsConnected && SerialPortWatcher.Instance.ComPorts.Contains(settings?.Port))
                         Reconnect();
                     if (port == null || !SerialPortWatcher.Instance.ComPorts.Contains(port.PortName))
                         Disconnect();
@@ -68,7 +68,11 @@ namespace Lanrelia.IO.Embedded.Serial
 
             try
             {
+                // A port still held from an earlier Connect is handed back first, and the lock of
+                // the port now taken replaces the cached one.
+                SerialPortPool.Instance.ReturnInstance(port);
                 port = SerialPortPool.Instance.GetPort(settings);
+                lockerSurrogate = null;
 
                 // Id is the pool's per-port lock, so connections sharing one pooled port do not
                 // open it concurrently.
@@ -91,8 +95,8 @@ namespace Lanrelia.IO.Embedded.Serial
 
         public void Disconnect()
         {
-            SerialPortPool.Instance.ReturnInstance(port);
-            port = null;
+            // Taken in one step, so two Disconnects at once hand the port back only once.
+            SerialPortPool.Instance.ReturnInstance(System.Threading.Interlocked.Exchange(ref port, null));
             ConnectionStateChanged?.Invoke(this, EventArgs.Empty);
         }
 
@@ -181,7 +185,8 @@ namespace Lanrelia.IO.Embedded.Serial
         {
             get
             {
-                // Cached on first use while a port is set, and kept after Disconnect.
+                // Cached on first use while a port is set, kept after Disconnect and renewed by
+                // Connect.
                 if(lockerSurrogate == null && port != null)
                 {
                     lockerSurrogate = SerialPortPool.Instance.PoolLocker[port];

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
+using System.Runtime.CompilerServices;
 
 namespace Lanrelia.IO.Embedded.Serial
 {
@@ -78,6 +79,7 @@ namespace Lanrelia.IO.Embedded.Serial
 		/// </summary>
 		/// <param name="settings">Port settings.</param>
 		/// <returns>Port.</returns>
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public SerialPort GetPort(SerialPortSettings settings)
 		{
 			// Settings of an already pooled port are overwritten by the latest caller, which
@@ -145,6 +147,7 @@ namespace Lanrelia.IO.Embedded.Serial
 		/// Return port to pool.
 		/// </summary>
 		/// <param name="serialPort">Port.</param>
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public void ReturnInstance(SerialPort serialPort)
 		{
 			if (serialPort == null)

@@ -17,10 +17,10 @@ namespace Lanrelia.IO.Embedded.Protocols.LR_Cal
   public class LPC300 : Scpi
   {
     /// <summary>
-    /// Unit read from the device, cached once set; stays Unknown until a unit code matches a
-    /// mapping, so the unit query repeats until then.
+    /// Units read from the device, one per channel, cached once set; each stays Unknown until a
+    /// unit code matches a mapping, so the unit query repeats until then.
     /// </summary>
-    private (PhysicalUnit, PhysicalPrefix) unit = (PhysicalUnit.Unknown, PhysicalPrefix.Unknown);
+    private (PhysicalUnit, PhysicalPrefix)[] unit = { (PhysicalUnit.Unknown, PhysicalPrefix.Unknown), (PhysicalUnit.Unknown, PhysicalPrefix.Unknown) };
 
     public IDictionary<int, (PhysicalUnit, PhysicalPrefix)> PrimaryUnitsMapping { get; protected set; } = new Dictionary<int, (PhysicalUnit, PhysicalPrefix)>
     {
@@ -71,6 +71,12 @@ namespace Lanrelia.IO.Embedded.Protocols.LR_Cal
 
     public LPC300(IConnection connection, ProtocolSettings settings) : base(connection, settings) { }
 
+    public override void ClearLoadedUnits()
+    {
+      base.ClearLoadedUnits();
+      unit[0] = unit[1] = (PhysicalUnit.Unknown, PhysicalPrefix.Unknown);
+    }
+
     public override IProtocolData ReadCurrentValue(int channel, int address, PhysicalUnit targetUnit = PhysicalUnit.Unknown, PhysicalPrefix targetPrefix = PhysicalPrefix.Unknown)
     {
       return GetValue(channel, targetUnit, targetPrefix);
@@ -83,9 +89,8 @@ namespace Lanrelia.IO.Embedded.Protocols.LR_Cal
       if (channel < 1 || channel > 2)
         throw new ArgumentOutOfRangeException("channel must be between 1 and 2");
 
-      // The cache is shared by both channels, so once one channel's unit is known the other
-      // channel reuses it.
-      if (unit.Item1 == PhysicalUnit.Unknown)
+      // Each channel keeps its own cached unit.
+      if (unit[channel - 1].Item1 == PhysicalUnit.Unknown)
       {
         // Unit code is three ASCII digits after a 7-byte prefix; int.Parse throws on non-digits.
         var value = GetData(unitCommands[channel], (data) =>
@@ -93,9 +98,9 @@ namespace Lanrelia.IO.Embedded.Protocols.LR_Cal
 
         // Codes missing from the mapping leave the unit Unknown, so the next call queries again.
         if (channel == 1 && PrimaryUnitsMapping.ContainsKey(value))
-          unit = PrimaryUnitsMapping[value];
+          unit[0] = PrimaryUnitsMapping[value];
         else if (channel == 2 && SecondaryUnitsMapping.ContainsKey(value))
-          unit = SecondaryUnitsMapping[value];
+          unit[1] = SecondaryUnitsMapping[value];
       }
 
       // Value is 12 ASCII characters after the same 7-byte prefix, parsed with the invariant
@@ -106,7 +111,7 @@ namespace Lanrelia.IO.Embedded.Protocols.LR_Cal
 
       Console.WriteLine(currentValue);
 
-      return new ScpiDataValue(currentValue, unit.Item1, unit.Item2, targetUnit, targetPrefix);
+      return new ScpiDataValue(currentValue, unit[channel - 1].Item1, unit[channel - 1].Item2, targetUnit, targetPrefix);
     }
 
     /// <summary>

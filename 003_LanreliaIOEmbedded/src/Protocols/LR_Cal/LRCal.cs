@@ -83,7 +83,7 @@ namespace Lanrelia.IO.Embedded.Protocols.LR_Cal
       // Tells the device to stop sending before throwing, so the line is left idle.
       if (cancellationToken.IsCancellationRequested)
       {
-        var data = Encoding.ASCII.GetBytes(";");
+        var data = Encoding.ASCII.GetBytes(";\r");
         connection.WriteData(data);
       }
 

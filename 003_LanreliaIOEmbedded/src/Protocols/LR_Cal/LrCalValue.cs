@@ -43,11 +43,15 @@ namespace Lanrelia.IO.Embedded.Protocols.LR_Cal
             if (data.Length == 10 && controlValues.Keys.All(x => data[x] == controlValues[x]))
             {
                 var commandParse = Encoding.ASCII.GetString(data.Skip(1).Take(1).ToArray());
-                // A non-digit command byte or a non-numeric value field throws instead of
-                // returning false.
-                Command = int.Parse(commandParse, CultureInfo.InvariantCulture);
                 var valueParse = Encoding.ASCII.GetString(data.Skip(3).Take(6).ToArray());
-                Value = int.Parse(valueParse, CultureInfo.InvariantCulture);
+                // A non-digit command byte or a non-numeric value field makes the reply invalid.
+                if (!int.TryParse(commandParse, NumberStyles.Integer, CultureInfo.InvariantCulture, out var command)
+                    || !int.TryParse(valueParse, NumberStyles.Integer, CultureInfo.InvariantCulture, out var value))
+                {
+                    return false;
+                }
+                Command = command;
+                Value = value;
                 Status = Encoding.ASCII.GetString(data.Skip(2).Take(1).ToArray());
                 return true;
             }
