@@ -48,9 +48,8 @@ namespace Lanrelia.IO.Embedded
                 switch (item.DataType)
                 {
                     case DataType.Char:
-                        // Keeps only the low byte: 200 becomes sbyte -56, whose short bytes are C8
-                        // FF, so C8 is sent.
-                        return new byte[] {(byte)BitConverter.GetBytes((short)(sbyte)(int)value )[0]};
+                        // Keeps only the low byte: 200 is sent as C8.
+                        return new byte[] { (byte)(int)value };
                     case DataType.Float:
                         return BitConverter.GetBytes((float)value); 
                     case DataType.Int:

@@ -113,7 +113,7 @@ namespace Lanrelia.IO.Embedded.Protocols
 
 			// Unboxing to float needs a boxed float. Any other parsed type throws inside GetData
 			// and counts as a failed attempt; when every attempt fails no value is read.
-			var data = GetData(ValueItem[channel - 1], addr => (float?)addr, address) ?? throw new InvalidDataException();
+			var data = GetData(ValueItem[channel - 1], value => (float?)value, address) ?? throw new InvalidDataException();
 
 			return new ModbusDataValue(
 				data,
@@ -238,15 +238,13 @@ namespace Lanrelia.IO.Embedded.Protocols
 		/// <summary>
 		/// Creates read buffer.
 		/// </summary>
-		/// <param name="key">Memory item.</param>
+		/// <param name="item">Memory item.</param>
 		/// <returns>Buffer.</returns>
-		private byte[] CreateReadBuffer(MemoryItem key)
+		private byte[] CreateReadBuffer(MemoryItem item)
 		{
 			// Data, plus two CRC bytes, one byte count, and the address and function bytes: Size 4
 			// gives 9.
-			var result = new byte[key.Size + 2 + 1 + 2];
-
-			return result;
+			return new byte[item.Size + 2 + 1 + 2];
 		}
 
 		/// <summary>

@@ -46,7 +46,7 @@ namespace Lanrelia.IO.Embedded.Protocols
             physicalUnit = new PhysicalUnit[2];
         }
 
-        public override IProtocolData ReadCurrentValue(int channel, int address, PhysicalUnit targetUnit = 0, PhysicalPrefix targetPrefix = 0)
+        public override IProtocolData ReadCurrentValue(int channel, int address, PhysicalUnit targetUnit = PhysicalUnit.Unknown, PhysicalPrefix targetPrefix = PhysicalPrefix.None)
         {
             if (channel < 1 || channel > 2)
             {
@@ -68,7 +68,7 @@ namespace Lanrelia.IO.Embedded.Protocols
 
             // Float style with invariant culture accepts exponent forms such as "1.5E-3" whatever
             // the local culture.
-            return new ScpiDataValue(GetData<decimal> ($"VAL{channel}?", data => decimal.Parse (Encoding.ASCII.GetString (data), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture)), physicalUnit[channel - 1], physicalPrefix, targetUnit, targetPrefix);
+            return new ScpiDataValue(GetData<decimal> ($"VAL{channel}?", data => decimal.Parse (Encoding.ASCII.GetString (data), NumberStyles.Float, CultureInfo.InvariantCulture)), physicalUnit[channel - 1], physicalPrefix, targetUnit, targetPrefix);
         }
 
         /// <summary>
@@ -97,8 +97,7 @@ namespace Lanrelia.IO.Embedded.Protocols
                     var data = connection.ReadLine(endOfLineSymbol);
                     try
                     {
-                        var result = func(data);
-                        return result;
+                        return func(data);
                     }
                     catch
                     {
@@ -117,7 +116,7 @@ namespace Lanrelia.IO.Embedded.Protocols
         protected virtual byte[] ConstructMessage(string command)
         {
             char endChar = '\r';
-            string msg = $"{command}{endChar}"; ;
+            string msg = $"{command}{endChar}";
             return Encoding.ASCII.GetBytes(msg);
         }
     }

@@ -18,7 +18,7 @@ namespace Lanrelia.IO.Embedded.Readers
         private Dictionary<MemoryItem, Action<object>> itemsToListen = new Dictionary<MemoryItem, Action<object>>();
         private object locker = new object();
         private Task task;
-        private CancellationTokenSource cancellationToken;
+        private CancellationTokenSource cancellationTokenSource;
 
         public event EventHandler ListeningStateChanged;
         public bool IsListening
@@ -43,7 +43,7 @@ namespace Lanrelia.IO.Embedded.Readers
             {
                 StopAsync().Wait();
                 this.port = port;
-                cancellationToken = new CancellationTokenSource();
+                cancellationTokenSource = new CancellationTokenSource();
             }
 
             lock (locker)
@@ -66,7 +66,7 @@ namespace Lanrelia.IO.Embedded.Readers
                 {
                     // One pass polls every item under the lock, so WriteData only runs between
                     // passes.
-                    while (!cancellationToken.Token.IsCancellationRequested)
+                    while (!cancellationTokenSource.Token.IsCancellationRequested)
                     {
                         Exception error = null;
                         int errorCount = 0;
@@ -97,14 +97,14 @@ namespace Lanrelia.IO.Embedded.Readers
                         // failed, so a later Start polls again.
                         if(errorCount >= this.itemsToListen.Count)
                         {
-                            if(!cancellationToken.Token.IsCancellationRequested)
+                            if(!cancellationTokenSource.Token.IsCancellationRequested)
                             {
                                 IsListening = false;
                                 throw error;
                             }
                         }
                     }
-                }, cancellationToken.Token);
+                }, cancellationTokenSource.Token);
             }
         }
 
@@ -119,7 +119,7 @@ namespace Lanrelia.IO.Embedded.Readers
             {
                 // Cancellation is seen only between bytes; a blocked ReadByte first waits for the
                 // port's read timeout.
-                cancellationToken.Token.ThrowIfCancellationRequested();
+                cancellationTokenSource.Token.ThrowIfCancellationRequested();
                 buffer[i] = (byte)port.ReadByte();
             }
 
@@ -130,10 +130,10 @@ namespace Lanrelia.IO.Embedded.Readers
         {
             // Conversion runs outside the lock; the exchange itself shares the lock with the poll
             // loop.
-            var d = DataParser.ParseData(data, item);
+            var parsedData = DataParser.ParseData(data, item);
             lock (locker)
             {
-                return WriteData(d, port, item);
+                return WriteData(parsedData, port, item);
             }
         }
 
@@ -148,7 +148,7 @@ namespace Lanrelia.IO.Embedded.Readers
 
             for (int i = 0; i < buffer.Length; i++)
             {
-                cancellationToken.Token.ThrowIfCancellationRequested();
+                cancellationTokenSource.Token.ThrowIfCancellationRequested();
                 buffer[i] = (byte)port.ReadByte();
             }
 
@@ -161,16 +161,16 @@ namespace Lanrelia.IO.Embedded.Readers
             return DataParser.ParseData(buffer.Take(buffer.Length - 2).Skip(3).ToArray(), item);
         }
 
-        private byte[] CreateReadBuffer(MemoryItem key)
+        private byte[] CreateReadBuffer(MemoryItem item)
         {
             // Reply is address, function, byte count, payload and two CRC bytes, so a Float item
             // gives 9 bytes.
-            return new byte[key.Size + 5];
+            return new byte[item.Size + 5];
         }
 
         internal async Task StopAsync()
         {
-            cancellationToken?.Cancel();
+            cancellationTokenSource?.Cancel();
             if(task != null)
                 try
                 {

@@ -12,7 +12,7 @@ namespace Lanrelia.IO.Embedded.Serial
 	public class SerialPortPool
 	{
 		/// <summary>
-		/// Signleton.
+		/// Singleton.
 		/// </summary>
 		private static SerialPortPool instance = new SerialPortPool();
 

@@ -100,7 +100,7 @@ namespace Lanrelia.IO.Embedded.Protocols.LR_Cal
                 // Bytes 10 to 15 hold the unit name, trimmed and upper-cased to compare without
                 // regard to case.
                 string unitString = Encoding.ASCII.GetString(data.Skip(10).Take(6).ToArray()).Trim().ToUpperInvariant();
-                System.Console.WriteLine(unitString);
+                Console.WriteLine(unitString);
                 // If no name matches, the quantity keeps unit None and prefix None.
                 var key = unitsNames.Keys.FirstOrDefault(x => x.ToUpperInvariant() == unitString);
                 if (key != null)
