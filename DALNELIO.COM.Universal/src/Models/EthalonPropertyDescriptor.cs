@@ -119,9 +119,9 @@ namespace DALNELIO.COM.Universal.Models
 
             // Forwards the component's own PropertyChanged so changes made outside the grid also
             // reach the handlers.
-            if (component is INotifyPropertyChanged i)
+            if (component is INotifyPropertyChanged notifier)
             {
-                i.PropertyChanged += PropertyChanged;
+                notifier.PropertyChanged += PropertyChanged;
             }
         }
 
@@ -138,9 +138,9 @@ namespace DALNELIO.COM.Universal.Models
                 }
             }
 
-            if (component is INotifyPropertyChanged i)
+            if (component is INotifyPropertyChanged notifier)
             {
-                i.PropertyChanged -= PropertyChanged;
+                notifier.PropertyChanged -= PropertyChanged;
             }
         }
 

@@ -223,14 +223,14 @@ namespace DALNELIO.COM.Universal.Models
         /// <returns>Current value of the property on the component</returns>
         public override object GetValue(object component)
         {
-            var settingsObject = component as Record;
-            if (settingsObject != null && settingsObject.DeviceData.Count > index)
+            var recordComponent = component as Record;
+            if (recordComponent != null && recordComponent.DeviceData.Count > index)
             {
-	            if (settingsObject.DeviceData[index].Value != null)
+	            if (recordComponent.DeviceData[index].Value != null)
 	            {
 		            // Decimal places come from the record given at construction, not from the
 		            // component passed in.
-		            return Helpers.FormatNumber(settingsObject.DeviceData[index].Value, this.record.RecordStructure.GetNumberOfDecimalPlaces(this.index));
+		            return Helpers.FormatNumber(recordComponent.DeviceData[index].Value, this.record.RecordStructure.GetNumberOfDecimalPlaces(this.index));
 	            }
 				return null;
 			}
@@ -252,20 +252,20 @@ namespace DALNELIO.COM.Universal.Models
         /// <param name="value">The new value</param>
         public override void SetValue(object component, object value)
         {
-            var settingsObject = component as Record;
-            if (settingsObject != null)
+            var recordComponent = component as Record;
+            if (recordComponent != null)
             {
                 // Missing cells up to the index are filled with empty Data so assigning a later
                 // column works on a short record.
                 if (this.index >= 0)
                 {
-                    while (settingsObject.DeviceData.Count <= this.index)
+                    while (recordComponent.DeviceData.Count <= this.index)
                     {
-                        settingsObject.DeviceData.Add(new Data());
+                        recordComponent.DeviceData.Add(new Data());
                     }
 
                     // A null value is stored as 0, not as an empty cell.
-                    settingsObject.DeviceData[this.index].Value = (float?)Convert.ChangeType(value ?? 0f, typeof(float));
+                    recordComponent.DeviceData[this.index].Value = (float?)Convert.ChangeType(value ?? 0f, typeof(float));
                     this.OnValueChanged(component, new PropertyChangedEventArgs(this.Name));
                 }
             }

@@ -1,7 +1,10 @@
 using DALNELIO.COM.Universal.Models;
 using Lanrelia.IO.Embedded.Protocols;
 using Lanrelia.IO.Embedded.Protocols.LR_Cal;
+using Lanrelia.IO.Embedded.Protocols.SCPI;
 using Lanrelia.IO.Embedded.Serial;
+using Lanrelia.IO.Embedded.Units;
+using Lanrelia.Infrastructure.Units;
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -51,7 +54,7 @@ namespace DALNELIO.COM.Universal.Services
                 case ProtocolType.TLDMM: protocol = new TLDMM(connection, this.protocolSettings); break;
                 case ProtocolType.TLDMM2: protocol = new TLDMM2(connection, this.protocolSettings); break;
                 case ProtocolType.LPC300: protocol = new LPC300(connection, this.protocolSettings); break;
-                case ProtocolType.SCPI: protocol = new Lanrelia.IO.Embedded.Protocols.Scpi(connection, this.protocolSettings); break;
+                case ProtocolType.SCPI: protocol = new Scpi(connection, this.protocolSettings); break;
                 case ProtocolType.PM111: protocol = new PM111(connection, this.protocolSettings); break;
                 case ProtocolType.PM111_Battery: protocol = new PM111Battery(connection, this.protocolSettings); break;
                 default:
@@ -74,8 +77,8 @@ namespace DALNELIO.COM.Universal.Services
             // Relies on the enum order: only the types declared from DALNELIO80 to LPC300 are cast to
             // LrCal for stored-data download, so reordering ProtocolType changes which devices can
             // download. Other types get an empty list.
-            if ((int)device.Protocol >= (int)ProtocolType.DALNELIO80 &&
-                (int)device.Protocol <= (int)ProtocolType.LPC300)
+            if (device.Protocol >= ProtocolType.DALNELIO80 &&
+                device.Protocol <= ProtocolType.LPC300)
             {
                 return ((LrCal)protocol)?.ReadStoredData(cancellationToken);
             }
@@ -106,13 +109,13 @@ namespace DALNELIO.COM.Universal.Services
                 case ProtocolType.LHM:
                 case ProtocolType.TLDMM:
                 case ProtocolType.TLDMM2:
-                    return new LrCalDataValue(new byte[0], new Dictionary<int, (Lanrelia.IO.Embedded.Units.PhysicalUnit physicalUnit, Lanrelia.Infrastructure.Units.PhysicalPrefix prefix)>(), Lanrelia.IO.Embedded.Units.PhysicalUnit.Pa, default(Lanrelia.Infrastructure.Units.PhysicalPrefix));
+                    return new LrCalDataValue(new byte[0], new Dictionary<int, (PhysicalUnit physicalUnit, PhysicalPrefix prefix)>(), PhysicalUnit.Pa, PhysicalPrefix.None);
                 case ProtocolType.SCPI:
                 case ProtocolType.LPC300:
-                    return new Lanrelia.IO.Embedded.Protocols.SCPI.ScpiDataValue(0.0M, Lanrelia.IO.Embedded.Units.PhysicalUnit.Pa, default(Lanrelia.Infrastructure.Units.PhysicalPrefix), Lanrelia.IO.Embedded.Units.PhysicalUnit.Pa, default(Lanrelia.Infrastructure.Units.PhysicalPrefix));
+                    return new ScpiDataValue(0.0M, PhysicalUnit.Pa, PhysicalPrefix.None, PhysicalUnit.Pa, PhysicalPrefix.None);
                 case ProtocolType.PM111:
                 case ProtocolType.PM111_Battery:
-                    return new ModbusDataValue(0.0f, Lanrelia.IO.Embedded.Units.PhysicalUnit.Pa, default(Lanrelia.Infrastructure.Units.PhysicalPrefix), Lanrelia.IO.Embedded.Units.PhysicalUnit.Pa, default(Lanrelia.Infrastructure.Units.PhysicalPrefix));
+                    return new ModbusDataValue(0.0f, PhysicalUnit.Pa, PhysicalPrefix.None, PhysicalUnit.Pa, PhysicalPrefix.None);
                 default: return null;
             }
         }

@@ -37,7 +37,7 @@ namespace DALNELIO.COM.Universal.Services
         public DataStorageService()
         {
             serializer = new ConfigurationContainer()
-                .EnableReferences()        //Only needed when object references and recursive stuctures are used.
+                .EnableReferences()        //Only needed when object references and recursive structures are used.
                 .UseOptimizedNamespaces()  //Recommended so that the xml size is smaller. Adds namespace and assembly information only once and reference where needed
                 .EnableAllConstructors()   //Required for when private objects are used or when no parameterless constructor.
                 .EnableParameterizedContentWithPropertyAssignments()
@@ -94,9 +94,8 @@ namespace DALNELIO.COM.Universal.Services
             }
         }
         /// <summary>
-        /// Files that fail to load are skipped. Calling this twice throws inside the loop on the
-        /// repeated Add for the same instance? No: each call deserializes new instances, so each
-        /// call adds new map entries and the map keeps growing.
+        /// Files that fail to load are skipped. Each call deserializes new instances, so each call
+        /// adds new map entries and the map keeps growing.
         /// </summary>
         public IEnumerable<Template> GetAvailableTemplates()
         {
