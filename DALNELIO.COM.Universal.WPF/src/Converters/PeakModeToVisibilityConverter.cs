@@ -14,19 +14,19 @@ namespace DALNELIO.COM.Universal.WPF.Converters
     public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
     {
       string option = parameter as string;
-      string option1 = option[0].ToString();
-      bool option4 = option[1].ToString() == "h";
+      string sign = option[0].ToString();
+      bool hide = option[1].ToString() == "h";
 
       if (value is PeakMode mode)
       {
 
-        if (mode == PeakMode.Positive && option1 == "+")
+        if (mode == PeakMode.Positive && sign == "+")
           return Visibility.Visible;
-        if (mode == PeakMode.Negative && option1 == "-")
+        if (mode == PeakMode.Negative && sign == "-")
           return Visibility.Visible;
       }
 
-      return option4 ? Visibility.Hidden : Visibility.Collapsed;
+      return hide ? Visibility.Hidden : Visibility.Collapsed;
 
     }
 

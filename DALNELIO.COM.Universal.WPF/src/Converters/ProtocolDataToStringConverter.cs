@@ -22,20 +22,20 @@ namespace DALNELIO.COM.Universal.WPF.Converters
 
       if (pd != null)
       {
-        string s = $"F{numberOfDecimalPlaces}";
+        string format = $"F{numberOfDecimalPlaces}";
         // Example: 1.23456 with places 2 gives "1.23".
-        string number = string.Format("{0:" + s + "}", pd.Value.Value);
+        string number = string.Format("{0:" + format + "}", pd.Value.Value);
         // Plain numbers and decibel values are shown without a unit suffix.
         if (pd.Value.Unit != PhysicalUnit.None && pd.Value.Unit != PhysicalUnit.Decibels)
         {
-          object u = physicalUnitConverter.Convert(pd.Value.Unit, typeof(string), parameter, culture);
+          object unit = physicalUnitConverter.Convert(pd.Value.Unit, typeof(string), parameter, culture);
           string prefix = pd.Value.Prefix.ToString();
           // None and Unknown prefixes are dropped so only real prefixes such as kilo are shown.
           if(pd.Value.Prefix == PhysicalPrefix.None || pd.Value.Prefix == PhysicalPrefix.Unknown)
           {
             prefix = string.Empty;
           }
-          return $"{number} {prefix}{u}";
+          return $"{number} {prefix}{unit}";
         }
         else
         {

@@ -50,7 +50,7 @@ namespace DALNELIO.COM.Universal.WPF.UI
 
             this.templateService = ServiceLocator.Get<ActiveTemplateService>();
 
-            SerialPortPool.Instance.PortsChanged += new EventHandler(Instance_PortsChanged);
+            SerialPortPool.Instance.PortsChanged += new EventHandler(Pool_PortsChanged);
             portWatcher.PortsChanged += new EventHandler(PortWatcher_PortsChanged);
 
             SynchronizePorts();
@@ -122,7 +122,7 @@ namespace DALNELIO.COM.Universal.WPF.UI
             Application.Current.Dispatcher.BeginInvoke(new Action(() => { SynchronizePorts(); }), new object[] { });
         }
 
-        private void Instance_PortsChanged(object sender, EventArgs e)
+        private void Pool_PortsChanged(object sender, EventArgs e)
         {
              // SelectedSpeed depends on pool allocations, so bindings must re-read it when the
              // pool changes.
@@ -178,7 +178,7 @@ namespace DALNELIO.COM.Universal.WPF.UI
             // A new delegate on the same target and method compares equal, so this removes the
             // handler added in the constructor.
             portWatcher.PortsChanged -= new EventHandler(PortWatcher_PortsChanged);
-            SerialPortPool.Instance.PortsChanged -= new EventHandler(Instance_PortsChanged);
+            SerialPortPool.Instance.PortsChanged -= new EventHandler(Pool_PortsChanged);
         }
 
     }

@@ -17,7 +17,7 @@ namespace DALNELIO.COM.Universal.WPF.UI
         // view model for serial port settings
         public ConnectionSettingsViewModel ConnectionSettingsViewModel { get; }
 
-        // channel to which device is conneced
+        // channel to which device is connected
         public int SelectedChannel
         {
             get => device.Channel;
@@ -79,7 +79,7 @@ namespace DALNELIO.COM.Universal.WPF.UI
             }
         }
 
-        // address to which device is conneced
+        // address to which device is connected
         public int SelectedAddress
         {
             get => device.Address;

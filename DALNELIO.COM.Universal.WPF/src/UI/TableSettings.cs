@@ -20,9 +20,7 @@ namespace DALNELIO.COM.Universal.WPF.UI
         {
             get
             {
-               // The literal key must match the nameof used by the setter, or the getter reads a
-               // different entry than the setter writes.
-               return Get("NumberOfCycles");
+               return Get(nameof(NumberOfCycles));
 
             }
             set
@@ -35,7 +33,7 @@ namespace DALNELIO.COM.Universal.WPF.UI
         {
             get
             {
-               return Get("NumberOfRecords");
+               return Get(nameof(NumberOfRecords));
 
             }
             set
@@ -46,7 +44,7 @@ namespace DALNELIO.COM.Universal.WPF.UI
 
         public int EthalonRows
         {
-            get { return Get("EthalonRows"); }
+            get { return Get(nameof(EthalonRows)); }
             set{ Set(value, nameof(EthalonRows));}
         }
 

@@ -137,21 +137,21 @@ namespace DALNELIO.COM.Universal.WPF.UI.Data
 
       Dictionary<object, decimal> integratedValues = new Dictionary<object, decimal>();
       
-      foreach (object o in data.Keys)
+      foreach (object device in data.Keys)
       {
-        integratedValues.Add(o, decimal.Zero);
+        integratedValues.Add(device, decimal.Zero);
 
         // A single sample has no time span to weight, so it is used as is.
-        if (data[o].Count == 1)
+        if (data[device].Count == 1)
         {
-          integratedValues[o] = (decimal)data[o][0].Value.Value;
+          integratedValues[device] = (decimal)data[device][0].Value.Value;
         }
         else
         {
-          for (int i = 1; i < data[o].Count; i++)
+          for (int i = 1; i < data[device].Count; i++)
           {
-            IProtocolData previousData = data[o][i - 1];
-            IProtocolData currentData = data[o][i];
+            IProtocolData previousData = data[device][i - 1];
+            IProtocolData currentData = data[device][i];
 
             DateTimeOffset currentDataStart = previousData.DateTime;
 
@@ -164,21 +164,21 @@ namespace DALNELIO.COM.Universal.WPF.UI.Data
             // Each sample is weighted by how long it held, clipped to the window start. Example:
             // value 2 for 4000 ms plus value 5 for 6000 ms over 10000 ms gives (8000+30000)/10000
             // = 3.8.
-            integratedValues[o] += (decimal)previousData.Value.Value * (decimal)(currentData.DateTime - currentDataStart).TotalMilliseconds;
+            integratedValues[device] += (decimal)previousData.Value.Value * (decimal)(currentData.DateTime - currentDataStart).TotalMilliseconds;
           }
 
           //perform for the rest
-          IProtocolData lastEntry = data[o][data[o].Count - 1];
-          integratedValues[o] += (decimal)lastEntry.Value.Value * (decimal)(end - lastEntry.DateTime).TotalMilliseconds;
+          IProtocolData lastEntry = data[device][data[device].Count - 1];
+          integratedValues[device] += (decimal)lastEntry.Value.Value * (decimal)(end - lastEntry.DateTime).TotalMilliseconds;
           //normalize
-          integratedValues[o] /= (decimal)(end - start).TotalMilliseconds;
+          integratedValues[device] /= (decimal)(end - start).TotalMilliseconds;
         }
       }
 
 
       // Dictionary order gives the column order, which follows the order devices were added in
       // Log.
-      List<decimal> vals = integratedValues.Values.ToList();
+      List<decimal> values = integratedValues.Values.ToList();
       
       var record = tableViewModel.Data[Index].DeviceData;
 
@@ -190,9 +190,9 @@ namespace DALNELIO.COM.Universal.WPF.UI.Data
       // Column 0 holds the timestamp; device averages fill columns 1 and up.
       record[0].Note = DateTime.Now.ToString();
 
-      for (int i = 1; i < vals.Count + 1; i++)
+      for (int i = 1; i < values.Count + 1; i++)
       {
-        decimal number = vals[i - 1];
+        decimal number = values[i - 1];
         var deviceData = tableViewModel.Data[Index].DeviceData;
 
         while(deviceData.Count < i + 1)

@@ -1,5 +1,4 @@
 using DALNELIO.COM.Universal.Models;
-using DALNELIO.COM.Universal.Services;
 using DALNELIO.COM.Universal.WPF.UI.Common;
 using Lanrelia.Infrastructure;
 using Lanrelia.IO.Embedded.Protocols.LR_Cal;
@@ -57,15 +56,14 @@ namespace DALNELIO.COM.Universal.WPF.UI.Data
     public MemoryLoaderViewModel(MemorySourceViewModel tableViewModel, TableSettings tableSettings) : base(tableViewModel, tableSettings)
     {
       TableViewModel = tableViewModel;
-      foreach (var c in MainViewModel.Devices)
+      foreach (var device in MainViewModel.Devices)
       {
-        c.DeviceSettingsViewModel.PropertyChanged += DeviceSettingsViewModel_PropertyChanged;
-        trackedDeviceSettingsViewModels.Add(c.DeviceSettingsViewModel);
+        device.DeviceSettingsViewModel.PropertyChanged += DeviceSettingsViewModel_PropertyChanged;
+        trackedDeviceSettingsViewModels.Add(device.DeviceSettingsViewModel);
       }
 
       MainViewModel.Devices.CollectionChanged += Devices_CollectionChanged;
 
-      var settings = ServiceLocator.Get<SettingsService>();
       structure = new RecordStructure(tableSettings.EthalonRows, "Note", 1);
 
       DownloadDataCommand = new RelayCommand(async x =>
@@ -97,13 +95,13 @@ namespace DALNELIO.COM.Universal.WPF.UI.Data
           // Setting NumberOfRecords must come before the loop, since Data[index] is expected to
           // hold that many rows.
           tableViewModel.tableSettings.NumberOfRecords = filtered.Count;
-          foreach (var d in filtered)
+          foreach (var record in filtered)
           {
             // IndexOf searches linearly, so this loop is quadratic in the record count.
-            int index = filtered.IndexOf(d);
+            int index = filtered.IndexOf(record);
             tableViewModel.Data[index].DeviceData.Add(new Models.Data()
             {
-              Value = (float)d.Value
+              Value = (float)record.Value
             });
           }
         }
